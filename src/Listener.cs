@@ -40,6 +40,44 @@ namespace ValteMex.Sftp.Service
 			}
 		}
 
+		/// <summary>
+		/// Stops the current servers and binds one new server per address chosen from the settings'
+		/// subnets, on the settings' port.
+		/// </summary>
+		public void Reconfigure(SftpServerSettings settings)
+		{
+			_rwl.AcquireWriterLock(-1);
+			try {
+				foreach (var server in _servers.Values)
+					server.Stop();
+				_servers.Clear();
+				_settings = settings;
+				foreach (var address in GetBindingAddresses(settings.Subnets)) {
+					var server = new wodSSHDComClass();
+					server.BindIP = address.ToString();
+					server.LoginPassword += sshd_LoginPassword;
+					server.ServiceRequest += sshd_ServiceRequest;
+					server.ServiceStart += sshd_ServiceStart;
+					server.SftpUploadFile += sshd_SftpUploadFile;
+					server.SftpDownloadFile += sshd_SftpDownloadFile;
+					server.SftpDeleteFile += sshd_SftpDeleteFile;
+					server.SftpListDir += sshd_SftpListDir;
+					server.SftpMakeDir += sshd_SftpMakeDir;
+					server.SftpRemoveDir += sshd_SftpRemoveDir;
+					server.SftpRename += sshd_SftpRename;
+					ReloadPrivateKey(server);
+					server.FIPS = FIPSHelper.FIPSRestrictionEnabled;
+					if (myLog.IsDebugEnabled)
+						server.DebugFile = GetSshdLogName();
+					server.Start(settings.Port);
+					LogWodData(server);
+					_servers[address] = server;
+				}
+			} finally {
+				_rwl.ReleaseWriterLock();
+			}
+		}
+
 		/// <summary> Log detailed WOD SSHD server diagnostics. </summary>
 		private void LogWodData(wodSSHDComClass sshd)
 		{
@@ -763,9 +801,9 @@ namespace ValteMex.Sftp.Service
 				cidrMask = Math.Min(cidrMask, 128);
 				UInt64 mask64_1, mask64_2;
 				mask64_1 = mask64_2 = UInt64.MaxValue;
-				// A prefix shorter than 64 leaves the whole low half as host bits, so only the
+				// A prefix of 64 or shorter leaves the whole low half as host bits, so only the
 				// high half is compared. For example, /48 gives mask64_2 = MaxValue << 16.
-				if (cidrMask < 64) {
+				if (cidrMask <= 64) {
 					mask64_1 = 0;
 					mask64_2 <<= (64 - cidrMask);
 				}
