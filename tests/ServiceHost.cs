@@ -75,7 +75,7 @@ namespace SftpService.Tests
 
         public ScpClient Scp()
         {
-            var client = new ScpClient(new PasswordConnectionInfo("127.0.0.1", Settings.Port, "alice", "secret"));
+            var client = new ScpClient("127.0.0.1", Settings.Port, "alice", "secret", RemotePathTransformation.DoubleQuote);
             client.Connect();
             return client;
         }

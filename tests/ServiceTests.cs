@@ -87,6 +87,8 @@ namespace SftpService.Tests
                 host.Sftp().Dispose();
             }
             Assert.NotEqual(0, new FileInfo(debugFile).Length);
+            foreach (Match file in Regex.Matches(string.Join("\n", ServiceHost.Logs), @"DebugFile: (\S+)"))
+                File.Delete(file.Groups[1].Value);
         }
 
         [Fact]
