@@ -68,7 +68,14 @@ namespace wodSSHDComLIB
             _stream = stream;
             if (_recursive)
                 return Error("recursive copies are not supported");
-            return _sink ? Receive(server, user) : Send(server, user);
+            try
+            {
+                return _sink ? Receive(server, user) : Send(server, user);
+            }
+            catch (IOException e)
+            {
+                return Error(e.Message);
+            }
         }
 
         /// <summary>"scp -t": receives files into Path, a folder or a file name.</summary>
