@@ -23,6 +23,7 @@ namespace wodSSHDComLIB
         private readonly SshSessionConfiguration _config = new SshSessionConfiguration(true, false, false);
         private readonly List<SshServerSession> _sessions = new List<SshServerSession>();
         private TcpListener _listener;
+        private SshServerCredentials _credentials;
         private TraceSource _trace;
 
         public wodSSHDComClass()
@@ -86,6 +87,7 @@ namespace wodSSHDComLIB
             _trace.Listeners.Clear();
             if (DebugFile != null)
                 _trace.Listeners.Add(new TextWriterTraceListener(DebugFile) { TraceOutputOptions = TraceOptions.DateTime });
+            _credentials = Keys.ToCredentials();
             _listener = listener;
             Task.Run(() => AcceptSessions(listener, _trace));
         }
@@ -117,7 +119,7 @@ namespace wodSSHDComLIB
                     return;
                 }
                 var user = new SSHUser { RemoteIP = ((IPEndPoint)client.Client.RemoteEndPoint).Address.ToString() };
-                var session = new SshServerSession(_config, trace) { Credentials = Keys.ToCredentials() };
+                var session = new SshServerSession(_config, trace) { Credentials = _credentials };
                 session.Authenticating += (sender, e) => OnAuthenticating(user, e);
                 session.ChannelOpening += (sender, e) => OnChannelOpening(user, e);
                 session.Closed += (sender, e) =>
@@ -238,7 +240,7 @@ namespace wodSSHDComLIB
         /// Raises the event that decides a file operation and gives back the path it leaves;
         /// a refusal throws UnauthorizedAccessException.
         /// </summary>
-        internal string Decide(FileOperationHandler handler, SSHUser user, string relativePath, bool folder)
+        private string Decide(FileOperationHandler handler, SSHUser user, string relativePath, bool folder)
         {
             var resolvedPath = Resolve(user, relativePath, folder);
             var action = SSHActions.RefuseOperation;
