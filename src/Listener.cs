@@ -598,12 +598,13 @@ namespace ValteMex.Sftp.Service
 			}
 			var file = GetPrivateKeyPath(keyType);
 			// An existing file is always loaded as it is. Only a missing file triggers generation
-			// of a 1024-bit key, which is then saved to that path for the next start.
+			// of a 2048-bit RSA key (a DSS key stays 1024-bit, the only size ssh-dss allows),
+			// which is then saved to that path for the next start.
 			if (File.Exists(file)) {
 				server.Keys.Load(file, null);
 			} else {
 				try {
-					server.Keys.Generate(keyType, 1024);
+					server.Keys.Generate(keyType, keyType == SSHKeyTypes.Base64SSH2RSA ? 2048 : 1024);
 					server.Keys.Save(keyType, file, null);
 				} catch(Exception e) {
 					// Logged for diagnosis and rethrown so the caller sees the failure.

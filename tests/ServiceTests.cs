@@ -136,21 +136,24 @@ namespace SftpService.Tests
             using (var host = new ServiceHost())
             {
                 var keys = new List<string>();
+                var lengths = new List<int>();
                 for (var i = 0; i < 2; i++)
                 {
                     using (var client = new Renci.SshNet.SftpClient("127.0.0.1", host.Settings.Port, "alice", "secret"))
                     {
-                        client.HostKeyReceived += (sender, e) => keys.Add(e.FingerPrintSHA256);
+                        client.HostKeyReceived += (sender, e) => { keys.Add(e.FingerPrintSHA256); lengths.Add(e.KeyLength); };
                         client.Connect();
                     }
                     if (i == 0)
                     {
                         File.Delete(KeyFile);
-                        Thread.Sleep(12000);
+                        // The reload waits 10 s, then a 2048-bit key takes up to a few seconds to generate.
+                        Thread.Sleep(16000);
                         Assert.True(File.Exists(KeyFile));
                     }
                 }
                 Assert.NotEqual(keys[0], keys[1]);
+                Assert.Equal(2048, lengths[1]);
             }
         }
     }

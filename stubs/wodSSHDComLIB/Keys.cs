@@ -19,10 +19,10 @@ namespace wodSSHDComLIB
             switch (keyType)
             {
                 case SSHKeyTypes.Base64SSH2RSA:
-                    _keys[keyType] = RSA.Create(bits);
+                    _keys[keyType] = new RSACryptoServiceProvider(bits);
                     break;
                 case SSHKeyTypes.Base64SSH2DSS:
-                    _keys[keyType] = DSA.Create(bits);
+                    _keys[keyType] = new DSACryptoServiceProvider(bits);
                     break;
                 default:
                     throw new NotSupportedException("Unsupported key type " + keyType);
