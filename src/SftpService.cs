@@ -131,7 +131,7 @@ namespace ValteMex.Sftp.Service
             _fsWatcher.Changed += FileChangedHandler;
             _fsWatcher.Deleted += FileChangedHandler;
             _fsWatcher.Created += FileChangedHandler;
-            _fsWatcher.Renamed += RenameStubHandler;
+            _fsWatcher.Renamed += FileRenamedHandler;
             _fsWatcher.EnableRaisingEvents = true;
             log.InfoFormat(
                 "{0} {1} {2}", LogMessageType.Service, SessionType.None,
@@ -224,7 +224,7 @@ namespace ValteMex.Sftp.Service
         /// A rename is treated as a change to both the new and the old name, so renaming a key or
         /// settings file away, or onto its name, both trigger a reload.
         /// </summary>
-        private void RenameStubHandler(object sender, RenamedEventArgs e)
+        private void FileRenamedHandler(object sender, RenamedEventArgs e)
         {
             FileChangedHandler(
                 sender, e
