@@ -533,8 +533,7 @@ namespace ValteMex.Sftp.Service
 			if (!Directory.Exists(folder))
 				Directory.CreateDirectory(folder);
 			var name = "sshd_" + logGuid + ".txt";
-			var combine = Path.Combine(folder, name);
-			return combine;
+			return Path.Combine(folder, name);
 		}
 
 		public void ReloadPrivateKey()
@@ -719,14 +718,14 @@ namespace ValteMex.Sftp.Service
 						if (ushort.TryParse(parts[1], out cidrMask)) {
 							switch (address.AddressFamily) {
 								case AddressFamily.InterNetwork:
-									cidrMask = (ushort)Math.Min((ushort)32, cidrMask);
+									cidrMask = Math.Min((ushort)32, cidrMask);
 									break;
 								case AddressFamily.InterNetworkV6:
 									// IPv6 entries are dropped when the OS cannot use IPv6; other
 									// address families are always dropped.
 									if (!Socket.OSSupportsIPv6)
 										continue;
-									cidrMask = (ushort)Math.Min((ushort)128, cidrMask);
+									cidrMask = Math.Min((ushort)128, cidrMask);
 									break;
 								default:
 									continue;

@@ -163,7 +163,7 @@ namespace ValteMex.Sftp.Service
             _listener = null;
 
             log.InfoFormat("{0} {1} {2}", LogMessageType.Service, SessionType.None, "Stopped service.");
-            log.DebugFormat("OnStop() finished.", new object[] { });
+            log.DebugFormat("OnStop() finished.");
         }
 
         public void RunAsConsoleApp(string[] args)
