@@ -46,7 +46,7 @@ namespace ValteMex.Sftp.Service
 		/// </summary>
 		public void Reconfigure(SftpServerSettings settings)
 		{
-			_rwl.AcquireWriterLock(-1);
+			_rwl.AcquireWriterLock(Timeout.Infinite);
 			try {
 				foreach (var server in _servers.Values)
 					server.Stop();
@@ -543,7 +543,7 @@ namespace ValteMex.Sftp.Service
 				return;
 			// Waits without a timeout. Callbacks hold reader locks with a one-second timeout, so
 			// they can fail while keys are swapped.
-			_rwl.AcquireWriterLock(-1);
+			_rwl.AcquireWriterLock(Timeout.Infinite);
 			try {
 				foreach (var server in _servers.Values) {
 					// Each server is stopped before its keys change and restarted on the same
